@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Threading;
 using LibreHardwareMonitor.Hardware;
@@ -407,6 +408,10 @@ class Program
 
         var updateVisitor = new UpdateVisitor();
         bool openHardwareMonitorSuccess = false;
+        // On .NET 10 a stop signal no longer raises ProcessExit by itself: these end the process
+        // normally so the handler below runs. They stay registered for the life of Main.
+        using var sigTerm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, _ => Environment.Exit(0));
+        using var sigHup = PosixSignalRegistration.Create(PosixSignal.SIGHUP, _ => Environment.Exit(0));
 
         try
         {
