@@ -52,7 +52,6 @@ internal class HwmonHardware : IHardware
             }
         }
         Sensors = sensors.ToArray();
-        Update();
     }
 
     public HardwareType HardwareType { get; }
