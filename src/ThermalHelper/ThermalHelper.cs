@@ -28,26 +28,31 @@ namespace ThermalHelper
 
         public int GetTemperatureData()
         {
-            // Zero means either no reading or a failed one; callers cannot tell these apart from a
-            // real zero.
-            if (!QueryXTUStatus())
-            {
-                return 0;
-            }
             try
             {
+                // Zero means either no reading or a failed one; callers cannot tell these apart from a
+                // real zero.
+                if (!QueryXTUStatus())
+                {
+                    return 0;
+                }
 
                 monitor.Start();
-                // The reading is multiplied by ten before it is returned, so a value of 45 comes
-                // back as 450.
-                int temperature = ((int)monitor.GetValue(2701131777u)) * 10;
-                monitor.Stop();
-                return temperature; 
+                try
+                {
+                    // The reading is multiplied by ten before it is returned, so a value of 45 comes
+                    // back as 450.
+                    return ((int)monitor.GetValue(2701131777u)) * 10;
+                }
+                finally
+                {
+                    monitor.Stop();
+                }
             }
             catch (Exception)
             {
-                // Any exception from the monitoring library is reported as zero rather than thrown
-                // across COM.
+                // Any exception from the service query or the monitoring library is reported as zero
+                // rather than thrown across COM.
                 return 0;
             }
 
