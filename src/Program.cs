@@ -723,8 +723,14 @@ class Program
             // gets emitted as cpuTemp.
             float displayCpuTemp = cpuTemp ?? 48f;
             // This is the stored manual state, not a reading back from hardware.
-            bool manualCpuActive = ActiveControls.TryGetValue("cpu-fan-header", out var cpuState) && cpuState.mode.Equals("manual", StringComparison.OrdinalIgnoreCase);
-            bool manualPumpActive = ActiveControls.TryGetValue("pump-fan-1", out var pumpState) && pumpState.mode.Equals("manual", StringComparison.OrdinalIgnoreCase);
+            // Read under the lock that ApplyFanControl writes it under.
+            bool manualCpuActive, manualPumpActive;
+            (string mode, float speed) cpuState, pumpState;
+            lock (SyncLock)
+            {
+                manualCpuActive = ActiveControls.TryGetValue("cpu-fan-header", out cpuState) && cpuState.mode.Equals("manual", StringComparison.OrdinalIgnoreCase);
+                manualPumpActive = ActiveControls.TryGetValue("pump-fan-1", out pumpState) && pumpState.mode.Equals("manual", StringComparison.OrdinalIgnoreCase);
+            }
 
             float curveDutyPercent;
             if (manualCpuActive)
@@ -846,7 +852,7 @@ class Program
                 fans = fans,
                 disks = diskData,
                 helperActive = openHardwareMonitorSuccess || atbAvailable,
-                atbActive = openHardwareMonitorSuccess || atbAvailable
+                atbActive = atbAvailable
             };
 
             // Exactly one JSON object per line per cycle. The flush lets a reader on the pipe see
