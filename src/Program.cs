@@ -363,8 +363,9 @@ class Program
             while (true) {
                 try {
                     string? line = Console.ReadLine();
-                    // ReadLine returns null at end of input, and that is skipped the same way as a
-                    // blank line.
+                    // ReadLine returns null at end of input: no command can follow, so the listener
+                    // ends there. A blank line is skipped.
+                    if (line == null) return;
                     if (string.IsNullOrWhiteSpace(line)) continue;
                     using (var doc = JsonDocument.Parse(line)) {
                         var root = doc.RootElement;

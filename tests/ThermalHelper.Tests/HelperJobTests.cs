@@ -153,6 +153,13 @@ public class HelperJobTests
 
         helper.ReadLine();
         helper.ReadLine();
+
+        // At the end of input the listener stops; polling goes on without spinning a core.
+        helper.CloseInput();
+        var cpuTime = helper.CpuTime;
+        Thread.Sleep(1000);
+        helper.ReadLine();
+        Assert.True(helper.CpuTime - cpuTime < TimeSpan.FromMilliseconds(500));
     }
 
     [Fact]

@@ -38,6 +38,10 @@ sealed class HelperProcess : IDisposable
 
     public int Id => process.Id;
 
+    public TimeSpan CpuTime { get { process.Refresh(); return process.TotalProcessorTime; } }
+
+    public void CloseInput() => process.StandardInput.Close();
+
     public void Send(string command)
     {
         process.StandardInput.WriteLine(command);
