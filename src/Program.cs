@@ -817,9 +817,9 @@ class Program
             var dynamicPerCoreGhz = new List<float>();
             if (coreClocksMap.Count > 0)
             {
-                // Walks indices 0..Count-1 and adds only the ones present. With indices 0, 1 and 3
-                // present, the count is 3, so cores 0 and 1 are added and core 3 is left out.
-                for (int i = 0; i < coreClocksMap.Count; i++)
+                // Walks indices up to the highest and adds only the ones present. With indices 0, 1
+                // and 3 present, cores 0, 1 and 3 are added.
+                for (int i = 0; i <= coreClocksMap.Keys.Max(); i++)
                 {
                     if (coreClocksMap.TryGetValue(i, out float clkMhz))
                         dynamicPerCoreGhz.Add((float)Math.Round(clkMhz / 1000f, 2));

@@ -30,6 +30,10 @@ public class HelperJobTests
             ["hwmon0/freq1_label"] = "Core #1",
             ["hwmon0/freq2_input"] = "4000000000",
             ["hwmon0/freq2_label"] = "Core #2",
+            ["hwmon0/freq3_input"] = "50000000",
+            ["hwmon0/freq3_label"] = "Core #3",
+            ["hwmon0/freq4_input"] = "4400000000",
+            ["hwmon0/freq4_label"] = "Core #4",
             ["hwmon1/name"] = "nct6798",
             ["hwmon1/fan1_input"] = "1200",
             ["hwmon1/fan1_label"] = "CPU Fan",
@@ -45,8 +49,9 @@ public class HelperJobTests
 
         Assert.Equal(61.5, line.GetProperty("cpuTemp").GetDouble());
         Assert.Equal(45.2, line.GetProperty("cpuPower").GetDouble());
-        Assert.Equal(3.8, line.GetProperty("cpuClockGhz").GetDouble());
-        Assert.Equal(new[] { 3.6, 4.0 }, Numbers(line.GetProperty("coreClocks")));
+        // Core #3 reads below the 100 MHz floor; the cores after it are still listed.
+        Assert.Equal(4.0, line.GetProperty("cpuClockGhz").GetDouble());
+        Assert.Equal(new[] { 3.6, 4.0, 4.4 }, Numbers(line.GetProperty("coreClocks")));
         Assert.Equal(1200, line.GetProperty("cpuFanRpm").GetDouble());
         Assert.Equal(60, line.GetProperty("cpuFanDuty").GetDouble());
         Assert.Equal(2000, line.GetProperty("pumpRpm").GetDouble());
