@@ -819,7 +819,7 @@ class Program
             {
                 // Walks indices up to the highest and adds only the ones present. With indices 0, 1
                 // and 3 present, cores 0, 1 and 3 are added.
-                for (int i = 0; i <= coreClocksMap.Keys.Max(); i++)
+                for (int i = 0, last = coreClocksMap.Keys.Max(); i <= last; i++)
                 {
                     if (coreClocksMap.TryGetValue(i, out float clkMhz))
                         dynamicPerCoreGhz.Add((float)Math.Round(clkMhz / 1000f, 2));
