@@ -654,7 +654,6 @@ class Program
                             {
                                 try {
                                     hw.Update();
-                                    float? healthPct = null;
                                     float? lifePct = null;
                                     float? spareLeftPct = null;
                                     float? wearPct = null;
