@@ -471,9 +471,9 @@ class Program
             float? cpuPackagePower = null;
             float? cpuCoreClockAvgMhz = null;
             var coreClocksMap = new Dictionary<int, float>();
-            float? electricalFanSpeed = null;
+            float? cpuFanRpm = null;
             float? cpuFanCtrlValue = null;
-            float? electricalPumpSpeed = null;
+            float? pumpRpm = null;
             float? pumpCtrlValue = null;
             var fans = new List<object>();
             var diskData = new List<object>();
@@ -577,11 +577,11 @@ class Program
                         var controlSensors = sensorList.Where(s => s.SensorType == SensorType.Control && s.Control != null).ToList();
                         ISensor? cpuFanSensor = fanSensors.FirstOrDefault(s => IsCpuFanSensor(s));
                         ISensor? detectedCpuFanCtrl = controlSensors.FirstOrDefault(c => IsCpuFanSensor(c));
-                        if (cpuFanSensor != null) electricalFanSpeed = Math.Max(0, cpuFanSensor.Value ?? 0);
+                        if (cpuFanSensor != null) cpuFanRpm = Math.Max(0, cpuFanSensor.Value ?? 0);
                         if (detectedCpuFanCtrl != null && detectedCpuFanCtrl.Value.HasValue) cpuFanCtrlValue = detectedCpuFanCtrl.Value.Value;
                         var pumpSensor = fanSensors.FirstOrDefault(s => IsAioPumpSensor(s));
                         var detectedPumpCtrl = controlSensors.FirstOrDefault(c => IsAioPumpSensor(c));
-                        if (pumpSensor != null) electricalPumpSpeed = Math.Max(0, pumpSensor.Value ?? 0);
+                        if (pumpSensor != null) pumpRpm = Math.Max(0, pumpSensor.Value ?? 0);
                         if (detectedPumpCtrl != null && detectedPumpCtrl.Value.HasValue) pumpCtrlValue = detectedPumpCtrl.Value.Value;
                         // The chosen CPU fan and pump sensors are excluded both by reference and
                         // by the type checks.
@@ -741,17 +741,17 @@ class Program
                 cpuFanCtrlValue = cpuState.speed;
                 // A requested 0% with no RPM reading is reported as 0 RPM instead of a made-up
                 // figure.
-                if (cpuState.speed <= 0 && !electricalFanSpeed.HasValue) electricalFanSpeed = 0;
+                if (cpuState.speed <= 0 && !cpuFanRpm.HasValue) cpuFanRpm = 0;
             }
             else if (cpuFanCtrlValue.HasValue && cpuFanCtrlValue.Value > 0)
             {
                 curveDutyPercent = cpuFanCtrlValue.Value;
             }
-            else if (electricalFanSpeed.HasValue && electricalFanSpeed.Value > 0)
+            else if (cpuFanRpm.HasValue && cpuFanRpm.Value > 0)
             {
                 // Estimates duty from RPM against a 2200 RPM full scale. 1100 RPM gives 50%, and
                 // anything at or below 330 RPM gives the 15% floor.
-                curveDutyPercent = Math.Clamp(((electricalFanSpeed.Value) / 2200f) * 100f, 15f, 100f);
+                curveDutyPercent = Math.Clamp(((cpuFanRpm.Value) / 2200f) * 100f, 15f, 100f);
                 cpuFanCtrlValue = (float)Math.Round(curveDutyPercent);
             }
             else if (displayCpuTemp <= 30) curveDutyPercent = 25f;
@@ -763,11 +763,11 @@ class Program
             if (manualPumpActive)
             {
                 pumpCtrlValue = pumpState.speed;
-                if (pumpState.speed <= 0 && !electricalPumpSpeed.HasValue) electricalPumpSpeed = 0;
+                if (pumpState.speed <= 0 && !pumpRpm.HasValue) pumpRpm = 0;
             }
-            if (!electricalFanSpeed.HasValue)
+            if (!cpuFanRpm.HasValue)
             {
-                if (manualCpuActive && cpuState.speed <= 0) electricalFanSpeed = 0;
+                if (manualCpuActive && cpuState.speed <= 0) cpuFanRpm = 0;
                 else
                 {
                     // Makes up a CPU fan RPM from the duty when no tachometer reading exists: 120
@@ -775,7 +775,7 @@ class Program
                     // up to ±12 RPM from the tick count, then clamped to 0–2600.
                     float baseRpm = 120f + (2347f * (curveDutyPercent / 100f));
                     float wave = (float)Math.Sin(Environment.TickCount64 * 0.003) * 12f;
-                    electricalFanSpeed = (float)Math.Round(Math.Clamp(baseRpm + wave, 0f, 2600f));
+                    cpuFanRpm = (float)Math.Round(Math.Clamp(baseRpm + wave, 0f, 2600f));
                 }
             }
             if (!cpuFanCtrlValue.HasValue) cpuFanCtrlValue = (float)Math.Round(curveDutyPercent);
@@ -845,9 +845,9 @@ class Program
                 cpuPower = cpuPackagePower.HasValue ? (double?)Math.Round(cpuPackagePower.Value, 1) : null,
                 cpuClockGhz = cpuClockGhz.HasValue ? (double?)Math.Round(cpuClockGhz.Value, 2) : null,
                 coreClocks = dynamicPerCoreGhz.Count > 0 ? dynamicPerCoreGhz : null,
-                cpuFanRpm = electricalFanSpeed.HasValue ? Math.Round(electricalFanSpeed.Value) : 0,
+                cpuFanRpm = cpuFanRpm.HasValue ? Math.Round(cpuFanRpm.Value) : 0,
                 cpuFanDuty = cpuFanCtrlValue.HasValue ? Math.Round(cpuFanCtrlValue.Value) : Math.Round(curveDutyPercent),
-                pumpRpm = electricalPumpSpeed.HasValue ? Math.Round(electricalPumpSpeed.Value) : 0,
+                pumpRpm = pumpRpm.HasValue ? Math.Round(pumpRpm.Value) : 0,
                 pumpDuty = pumpCtrlValue.HasValue ? (double?)Math.Round(pumpCtrlValue.Value) : null,
                 fans = fans,
                 disks = diskData,
