@@ -632,7 +632,7 @@ class Program
                                 ActiveControlsMap[fanKey] = matchedCtrl;
                                 ActiveControlsMap[fan.Identifier.ToString()] = matchedCtrl;
                             }
-                            float? ctrlValue = matchedCtrl != null && matchedCtrl.Value.HasValue ? (float)Math.Round(matchedCtrl.Value.Value) : (float?)null;
+                            float? ctrlValue = matchedCtrl != null && matchedCtrl.Value.HasValue ? (float)Math.Round(matchedCtrl.Value.Value) : null;
                             fans.Add(new { id = fanKey, name = friendlyName, actualName = fan.Name, hwId = fan.Identifier.ToString(), speed = rpm, ctrlValue, descriptor = $"SYS_FAN{fanIndex} (4-Pin PWM)" });
                             fanIndex++;
                         }
@@ -643,7 +643,7 @@ class Program
                             string friendlyName = FormatFriendlyFanName(ctrl.Name, fanIndex);
                             ActiveControlsMap[fanKey] = ctrl;
                             ActiveControlsMap[ctrl.Identifier.ToString()] = ctrl;
-                            float? ctrlValue = ctrl.Value.HasValue ? (float)Math.Round(ctrl.Value.Value) : (float?)null;
+                            float? ctrlValue = ctrl.Value.HasValue ? (float)Math.Round(ctrl.Value.Value) : null;
                             fans.Add(new { id = fanKey, name = friendlyName, actualName = ctrl.Name, hwId = ctrl.Identifier.ToString(), speed = 0f, ctrlValue, descriptor = $"SYS_FAN{fanIndex} (PWM Control Channel)" });
                             fanIndex++;
                         }
@@ -692,8 +692,8 @@ class Program
                                     diskData.Add(new {
                                         name = hw.Name,
                                         id = hw.Identifier.ToString(),
-                                        healthPct = finalHealth.HasValue ? (int?)Math.Round(Math.Clamp(finalHealth.Value, 1f, 100f)) : (int?)null,
-                                        tempC = tempC.HasValue ? (float?)Math.Round(tempC.Value, 1) : (float?)null
+                                        healthPct = finalHealth.HasValue ? (int?)Math.Round(Math.Clamp(finalHealth.Value, 1f, 100f)) : null,
+                                        tempC = tempC.HasValue ? (float?)Math.Round(tempC.Value, 1) : null
                                     });
                                 } catch (Exception ex) {
                                     Console.Error.WriteLine("[ThermalHelper] Disk error on '" + hw.Name + "': " + ex.Message);
