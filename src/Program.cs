@@ -112,8 +112,7 @@ class Program
             if (fanNameClean.Length > 0 && cClean == fanNameClean) return true;
             return c.Name.IndexOf(fanSensor.Name, StringComparison.OrdinalIgnoreCase) >= 0 || fanSensor.Name.IndexOf(c.Name, StringComparison.OrdinalIgnoreCase) >= 0;
         });
-        if (match != null) return match;
-        return null;
+        return match;
     }
 
     private static bool IsRawSuperIoFanName(string name)
